@@ -86,7 +86,6 @@ namespace SevenZip
 		// (a wrong password among them) throws with what it wrote to standard error.
 		internal static byte[] Run(string folder, string arguments)
 		{
-			if (program == null) throw new InvalidOperationException("SetLibraryPath was not called");
 			var info = new ProcessStartInfo(program, arguments) { WorkingDirectory = folder, UseShellExecute = false, RedirectStandardInput = true, RedirectStandardOutput = true, RedirectStandardError = true };
 			using (var process = Process.Start(info))
 			using (var output = new MemoryStream())
