@@ -182,9 +182,9 @@ namespace GarvaDor.Fim.Connectors
 					client.Connect();
 					using (var mem = new MemoryStream())
 					{
-						// PathAndQuery is used as the remote path, so it is taken from the server
-						// root as given in the URI.
-						client.DownloadFile(RemoteUri.PathAndQuery, mem);
+						// PathAndQuery, unescaped, is used as the remote path, so it is taken from
+						// the server root as given in the URI.
+						client.DownloadFile(Uri.UnescapeDataString(RemoteUri.PathAndQuery), mem);
 						buffer = mem.ToArray();
 					}
 					client.Disconnect();
@@ -212,7 +212,7 @@ namespace GarvaDor.Fim.Connectors
 				using (var client = new SftpClient(connectionInfo))
 				{
 					client.Connect();
-					using (var mem = new MemoryStream(buffer)) client.UploadFile(mem, RemoteUri.PathAndQuery);
+					using (var mem = new MemoryStream(buffer)) client.UploadFile(mem, Uri.UnescapeDataString(RemoteUri.PathAndQuery));
 					client.Disconnect();
 				}
 			}
@@ -239,7 +239,7 @@ namespace GarvaDor.Fim.Connectors
 					client.Connect();
 					using (var mem = new MemoryStream())
 					{
-						client.Download(RemoteUri.PathAndQuery, mem);
+						client.Download(Uri.UnescapeDataString(RemoteUri.PathAndQuery), mem);
 						buffer = mem.ToArray();
 					}
 					client.Disconnect();
@@ -267,7 +267,7 @@ namespace GarvaDor.Fim.Connectors
 				using (var client = new ScpClient(connectionInfo))
 				{
 					client.Connect();
-					using (var mem = new MemoryStream(buffer)) client.Upload(mem, RemoteUri.PathAndQuery);
+					using (var mem = new MemoryStream(buffer)) client.Upload(mem, Uri.UnescapeDataString(RemoteUri.PathAndQuery));
 					client.Disconnect();
 				}
 			}
@@ -393,17 +393,18 @@ namespace GarvaDor.Fim.Connectors
 					SevenZipCompressor.SetLibraryPath(zipLibraryPath);
 					// Both the encryption flag and a non-empty password are needed before the
 					// password is passed to the extractor.
-					var extractor = password.Length > 0 && useEncryption ? new SevenZipExtractor(inStream, password.Decrypt()) : new SevenZipExtractor(inStream);
-					
-					// extract by index
-					int index;
-					// A purely numeric name such as "0" selects the entry by index, so an entry
-					// literally named with digits cannot be selected by name.
-					if (int.TryParse(archiveInternalFileName, out index))
-						extractor.ExtractFile(index, outStream);
+					using (var extractor = password.Length > 0 && useEncryption ? new SevenZipExtractor(inStream, password.Decrypt()) : new SevenZipExtractor(inStream))
+					{
+						// extract by index
+						int index;
+						// A purely numeric name such as "0" selects the entry by index, so an entry
+						// literally named with digits cannot be selected by name.
+						if (int.TryParse(archiveInternalFileName, out index))
+							extractor.ExtractFile(index, outStream);
 
-					// extract by name
-					else extractor.ExtractFile(archiveInternalFileName.SubstituteDateTimeFormat(), outStream);
+						// extract by name
+						else extractor.ExtractFile(archiveInternalFileName.SubstituteDateTimeFormat(), outStream);
+					}
 
 					buffer = outStream.ToArray();
 				}
@@ -454,8 +455,9 @@ namespace GarvaDor.Fim.Connectors
 					break;
 			}
 
-			// Only the single method chosen by the switch is offered to the server.
-			return new ConnectionInfo(RemoteUri.Host, RemoteUri.Port, NetworkCredential.UserName, authenticationMethods.ToArray());
+			// Only the single method chosen by the switch is offered to the server. An sftp or scp
+			// URI has no known scheme, so a port left out reads as -1 and means the SSH port, 22.
+			return new ConnectionInfo(RemoteUri.Host, RemoteUri.Port < 0 ? 22 : RemoteUri.Port, NetworkCredential.UserName, authenticationMethods.ToArray());
 		}
 		
 		private FtpWebRequest GetFtpWebRequest(bool usePassive, bool enableSsl, bool useBinary)

@@ -23,11 +23,13 @@ namespace GarvaDor.Fim.Connectors.Tests
 
 		[Theory]
 		[InlineData(Servers.Ftp + "ftp.bin", "Remote Location=Ftp", "Use Passive=true", "Use Binary=true")]
-		[InlineData("sftp://" + Servers.Ssh + "sftp.bin", "Remote Location=SFtp", SshPassword)]
-		[InlineData("scp://" + Servers.Ssh + "scp.bin", "Remote Location=Scp", "SSH Authentication Method=PrivateKey", "Private Key File=" + Servers.KeyFile, "Pass Phrase=" + Servers.PassPhrase)]
+		[InlineData("sftp://" + Servers.Ssh + "sftp é.bin", "Remote Location=SFtp", SshPassword)]
+		[InlineData("scp://" + Servers.Ssh + "scp é.bin", "Remote Location=Scp", "SSH Authentication Method=PrivateKey", "Private Key File=" + Servers.KeyFile, "Pass Phrase=" + Servers.PassPhrase)]
 		public void ExportThenImportBringsTheSameBytes(string connectTo, params string[] parameters)
 		{
 			Export(connectTo, parameters);
+			// The name in the URI is the name on the server, with no escapes in it.
+			Assert.Equal(content, File.ReadAllBytes("/home/fimtest/" + Path.GetFileName(connectTo)));
 			Assert.Equal(content, Import(connectTo, Servers.Password, parameters));
 		}
 

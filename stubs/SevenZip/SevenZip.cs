@@ -101,7 +101,7 @@ namespace SevenZip
 		}
 	}
 
-	public class SevenZipExtractor
+	public class SevenZipExtractor : IDisposable
 	{
 		private readonly byte[] archive;
 		private readonly string password;
@@ -117,6 +117,9 @@ namespace SevenZip
 			}
 			this.password = password;
 		}
+
+		// Holds nothing native: the archive is a copy in memory, and each extraction's folder goes at once.
+		public void Dispose() { }
 
 		public void ExtractFile(int index, Stream extractStream)
 		{
