@@ -29,7 +29,7 @@ namespace GarvaDor.Fim.Connectors.Tests
 		{
 			Export(connectTo, parameters);
 			// The name in the URI is the name on the server, with no escapes in it.
-			Assert.Equal(content, File.ReadAllBytes("/home/fimtest/" + Path.GetFileName(connectTo)));
+			Assert.Equal(content, File.ReadAllBytes(Servers.Home + Path.GetFileName(connectTo)));
 			Assert.Equal(content, Import(connectTo, Servers.Password, parameters));
 		}
 

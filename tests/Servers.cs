@@ -4,7 +4,8 @@ namespace GarvaDor.Fim.Connectors.Tests
 	internal static class Servers
 	{
 		internal const string Ftp = "ftp://127.0.0.1:10021/";
-		internal const string Ssh = "127.0.0.1:10022/home/fimtest/";
+		internal const string Home = "/home/fimtest/";
+		internal const string Ssh = "127.0.0.1:10022" + Home;
 		internal const string User = "fimtest";
 		internal const string Password = "Fim-Pass1";
 		internal const string KeyFile = "/tmp/remotefile-servers/client_key";
