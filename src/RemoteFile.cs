@@ -171,9 +171,9 @@ namespace GarvaDor.Fim.Connectors
 		}
 
 		// sftp
-		internal RemoteFile DownloadFromSFtp(SshAuthenticationMethod sFtpAuthenticationMethod, byte[] privateKey, SecureString passPhrase)
+		internal RemoteFile DownloadFromSFtp(SshAuthenticationMethod sshAuthenticationMethod, byte[] privateKey, SecureString passPhrase)
 		{
-			var connectionInfo = GetSshConnectionInfo(sFtpAuthenticationMethod, privateKey, passPhrase);
+			var connectionInfo = GetSshConnectionInfo(sshAuthenticationMethod, privateKey, passPhrase);
 
 			try
 			{
@@ -203,9 +203,9 @@ namespace GarvaDor.Fim.Connectors
 			return this;
 		}
 
-		internal RemoteFile UploadToSFtp(SshAuthenticationMethod sFtpAuthenticationMethod, byte[] privateKey, SecureString passPhrase)
+		internal RemoteFile UploadToSFtp(SshAuthenticationMethod sshAuthenticationMethod, byte[] privateKey, SecureString passPhrase)
 		{
-			var connectionInfo = GetSshConnectionInfo(sFtpAuthenticationMethod, privateKey, passPhrase);
+			var connectionInfo = GetSshConnectionInfo(sshAuthenticationMethod, privateKey, passPhrase);
 
 			try
 			{
@@ -228,9 +228,9 @@ namespace GarvaDor.Fim.Connectors
 		}
 		
 		// scp
-		internal RemoteFile DownloadFromScp(SshAuthenticationMethod sFtpAuthenticationMethod, byte[] privateKey, SecureString passPhrase)
+		internal RemoteFile DownloadFromScp(SshAuthenticationMethod sshAuthenticationMethod, byte[] privateKey, SecureString passPhrase)
 		{
-			var connectionInfo = GetSshConnectionInfo(sFtpAuthenticationMethod, privateKey, passPhrase);
+			var connectionInfo = GetSshConnectionInfo(sshAuthenticationMethod, privateKey, passPhrase);
 
 			try
 			{
@@ -258,9 +258,9 @@ namespace GarvaDor.Fim.Connectors
 			return this;
 		}
 
-		internal RemoteFile UploadToScp(SshAuthenticationMethod sFtpAuthenticationMethod, byte[] privateKey, SecureString passPhrase)
+		internal RemoteFile UploadToScp(SshAuthenticationMethod sshAuthenticationMethod, byte[] privateKey, SecureString passPhrase)
 		{
-			var connectionInfo = GetSshConnectionInfo(sFtpAuthenticationMethod, privateKey, passPhrase);
+			var connectionInfo = GetSshConnectionInfo(sshAuthenticationMethod, privateKey, passPhrase);
 
 			try
 			{
