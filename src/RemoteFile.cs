@@ -104,7 +104,7 @@ namespace GarvaDor.Fim.Connectors
 													
 			try
 			{
-				var response = (FtpWebResponse)request.GetResponse();
+				var response = request.GetResponse();
 
 				using (var mem = new MemoryStream())
 				using (var responseStream = response.GetResponseStream())
@@ -149,8 +149,7 @@ namespace GarvaDor.Fim.Connectors
 					stream.Close();
 				}
 
-				var response = (FtpWebResponse)request.GetResponse();
-				response.Close();
+				request.GetResponse().Close();
 			}
 			catch (Exception e)
 			{
@@ -430,18 +429,15 @@ namespace GarvaDor.Fim.Connectors
 				case SshAuthenticationMethod.PrivateKey:
 					using (var fileStream = new MemoryStream(privateKey))
 					{
-						PrivateKeyFile[] files;
 						// A null pass phrase loads the key as unencrypted; an empty but non-null
 						// one is still passed to the key parser.
 						if (passPhrase != null)
 						{
-							files = new PrivateKeyFile[] {new PrivateKeyFile(fileStream, passPhrase.Decrypt())};
-							authenticationMethods.Add(new PrivateKeyAuthenticationMethod(NetworkCredential.UserName, files));
+							authenticationMethods.Add(new PrivateKeyAuthenticationMethod(NetworkCredential.UserName, new PrivateKeyFile(fileStream, passPhrase.Decrypt())));
 						}
 						else
 						{
-							files = new[] {new PrivateKeyFile(fileStream)};
-							authenticationMethods.Add(new PrivateKeyAuthenticationMethod(NetworkCredential.UserName, files));
+							authenticationMethods.Add(new PrivateKeyAuthenticationMethod(NetworkCredential.UserName, new PrivateKeyFile(fileStream)));
 						}
 					}
 					break;
