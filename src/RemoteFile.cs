@@ -57,6 +57,13 @@ namespace GarvaDor.Fim.Connectors
 			private set;
 		}
 
+		// PathAndQuery, unescaped, is used as the SSH remote path, so it is taken from the server
+		// root as given in the URI.
+		private string SshPath
+		{
+			get { return Uri.UnescapeDataString(RemoteUri.PathAndQuery); }
+		}
+
 		private RemoteFile() { }
 
 		// factory
@@ -181,9 +188,7 @@ namespace GarvaDor.Fim.Connectors
 					client.Connect();
 					using (var mem = new MemoryStream())
 					{
-						// PathAndQuery, unescaped, is used as the remote path, so it is taken from
-						// the server root as given in the URI.
-						client.DownloadFile(Uri.UnescapeDataString(RemoteUri.PathAndQuery), mem);
+						client.DownloadFile(SshPath, mem);
 						buffer = mem.ToArray();
 					}
 					client.Disconnect();
@@ -211,7 +216,7 @@ namespace GarvaDor.Fim.Connectors
 				using (var client = new SftpClient(connectionInfo))
 				{
 					client.Connect();
-					using (var mem = new MemoryStream(buffer)) client.UploadFile(mem, Uri.UnescapeDataString(RemoteUri.PathAndQuery));
+					using (var mem = new MemoryStream(buffer)) client.UploadFile(mem, SshPath);
 					client.Disconnect();
 				}
 			}
@@ -238,7 +243,7 @@ namespace GarvaDor.Fim.Connectors
 					client.Connect();
 					using (var mem = new MemoryStream())
 					{
-						client.Download(Uri.UnescapeDataString(RemoteUri.PathAndQuery), mem);
+						client.Download(SshPath, mem);
 						buffer = mem.ToArray();
 					}
 					client.Disconnect();
@@ -266,7 +271,7 @@ namespace GarvaDor.Fim.Connectors
 				using (var client = new ScpClient(connectionInfo))
 				{
 					client.Connect();
-					using (var mem = new MemoryStream(buffer)) client.Upload(mem, Uri.UnescapeDataString(RemoteUri.PathAndQuery));
+					using (var mem = new MemoryStream(buffer)) client.Upload(mem, SshPath);
 					client.Disconnect();
 				}
 			}
